@@ -72,7 +72,7 @@ internal static class ServerProfiles
     }
 
     /// <summary>Server address and port from the outbound.</summary>
-    public static (string Address, int Port) Endpoint(JsonObject outbound)
+    public static (string Host, int Port) Endpoint(JsonObject outbound)
     {
         // An outbound without a settings object yields ("", 0).
         if (outbound["settings"] is not JsonObject settings) return ("", 0);

@@ -80,7 +80,7 @@ public static class ShareLinkParser
             ["port"] = link.RequirePort(),
             ["password"] = link.UserInfo,
         };
-        return (Outbound("trojan", server, StreamSettings.FromQuery(link, trojan: true)), link.Fragment);
+        return (Outbound("trojan", server, StreamSettings.FromQuery(link, defaultTls: true)), link.Fragment);
     }
 
     private static (JsonObject Main, string Name) ParseVmess(string text)

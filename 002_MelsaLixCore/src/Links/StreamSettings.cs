@@ -15,7 +15,7 @@ internal static class StreamSettings
     /// <param name="link">Разобранная ссылка.</param>
     /// <param name="defaultTls">Включить TLS, если протокол требует его сам по себе (trojan, ss+uot).</param>
     /// <returns>Потоковые параметры либо <c>null</c>, если их нет вовсе и TLS не обязателен.</returns>
-    public static JsonObject? FromQuery(LinkUri link, bool defaultTls)
+    public static JsonObject? FromQuery(LinkUri link, bool defaultTls = false)
     {
         // With no query parameters and no forced TLS the caller gets null, and the core keeps its
         // own stream defaults.

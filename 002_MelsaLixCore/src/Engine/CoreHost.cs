@@ -276,6 +276,16 @@ public sealed class CoreHost : IDisposable
         }
     }
 
+    /// <summary>
+    /// Synchronous stop, for the end of the Windows session when nothing may be awaited: the core
+    /// is killed at once, without the gate or Ctrl+C, and the status goes to Disconnected.
+    /// </summary>
+    public void StopNow()
+    {
+        Interlocked.Exchange(ref _xray, null)?.Kill();
+        SetStatus(CoreStatus.Disconnected);
+    }
+
     private void SetStatus(CoreStatus status)
     {
         _status = status;

@@ -106,6 +106,8 @@ public partial class App : Application
 		var shell = new ShellViewModel(new StateStore(new MachineVault(identity.MachineSecret)), client) { Updates = updates, ConnectAfterStart = launch.Reconnect };
 		var window = new MainWindow { DataContext = shell };
 		MainWindow = window;
+		// The window closes only on exit (otherwise it hides to the tray); with explicit shutdown the process ends here.
+		window.Closed += (_, _) => Shutdown();
 		shell.IsWindowShown = () => window.IsVisible && window.WindowState != WindowState.Minimized;
 
 		var tray = new TrayIcon(new TrayMenuViewModel(shell, window.BringToFront, window.ExitAsync, updates), shell.IsWindowShown);
@@ -166,8 +168,10 @@ public partial class App : Application
 		base.OnExit(e);
 	}
 
+	/// <summary>The sites given as <c>--site &lt;url&gt;</c> (each may repeat), in order; null when none.</summary>
 	private static IReadOnlyList<Uri>? LocalSite(string[] args)
-		=> null;
+		=> args.Select((arg, i) => arg == "--site" && i + 1 < args.Length ? SiteClient.ParseSite(args[i + 1]) : null)
+			.OfType<Uri>().ToList() is { Count: > 0 } sites ? sites : null;
 
 	private static MotionLevel? Level(string[] args, int index)
 		=> index < args.Length && Enum.TryParse<MotionLevel>(args[index], true, out var level) ? level : null;

@@ -58,7 +58,7 @@ public sealed class AccountState
     public List<string> PendingReleases { get; set; } = new();
 
     /// <summary>Why a subscription is to be chosen.</summary>
-    public ChoiceReason PendingChoice { get; set; } = ChoiceReason.Chosen;
+    public ChoiceReason PendingChoice { get; set; } = ChoiceReason.None;
 
     /// <summary>Makes this subscription the device's one; the one chosen before is queued for release.</summary>
     public void Choose(string id)
@@ -72,7 +72,7 @@ public sealed class AccountState
         PendingReleases.Remove(id);
         SubscriptionId = id;
         DeviceConfirmed = false;   // The copy is counted for the new one only once this device has read it.
-        PendingChoice = ChoiceReason.Chosen;
+        PendingChoice = ChoiceReason.None;
     }
 }
 

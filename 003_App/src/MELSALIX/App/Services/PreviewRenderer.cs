@@ -152,7 +152,7 @@ public static class PreviewRenderer
             // A fresh renderer per frame, so each time includes the cost of a first draw.
             var planet = new PlanetRenderer(baseTest, spin);
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            planet.Render(shadow, elapsed: 100, gazeX: gazeX, gazeY: gazeY);
+            planet.Render(shadow, 100, gazeX, gazeY);
             double ms = clock.Elapsed.TotalMilliseconds;
             int side = planet.PixelSize;
             // Four bytes a pixel, matching the side * 4 stride below.
@@ -234,7 +234,7 @@ public static class PreviewRenderer
             // prior choice.
             return PickSubscriptionViewModel.CreateSample(state.Account.Snapshot,
                 scenario == "pick-removed" ? "a1" : null,
-                scenario == "pick-removed" ? Core.Account.ChoiceReason.Lost : Core.Account.ChoiceReason.Chosen);
+                scenario == "pick-removed" ? Core.Account.ChoiceReason.OutOfSlots : Core.Account.ChoiceReason.None);
         }
 
         return MainViewModel.CreateSample(scenario, SampleState(scenario));

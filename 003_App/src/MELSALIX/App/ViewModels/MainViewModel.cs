@@ -34,7 +34,7 @@ public sealed class MainViewModel : ObservableObject
     private readonly Func<string, Task>? _endSession;
     private readonly Action<string> _openOutside;
     private readonly Func<Task>? _reconsider;
-    private readonly CoreController? _controller;
+    private readonly CoreHost? _controller;
     private readonly TrafficMeter _meter = new();
     private readonly DispatcherTimer _timer;
     private readonly CancellationTokenSource _lifetime = new();
@@ -73,7 +73,7 @@ public sealed class MainViewModel : ObservableObject
         _endSession = endSession;
         _openOutside = openOutside;
         _reconsider = reconsider;
-        _controller = new CoreController();
+        _controller = new CoreHost();
         Updates = updates;
         if (updates is null) return;
         updates.PropertyChanged += (_, ev) =>
@@ -272,7 +272,7 @@ public sealed class MainViewModel : ObservableObject
     {
         ConnectionState.Connected => "Подключено",
         ConnectionState.Connecting => "Подключение…",
-        ConnectionState.Error => "Не удалось подключиться",
+        ConnectionState.Failed => "Не удалось подключиться",
         _ => "Не подключено",
     };
 
@@ -280,7 +280,7 @@ public sealed class MainViewModel : ObservableObject
     {
         ConnectionState.Connected => $"{StatusServerName} · {Format.Elapsed(DateTimeOffset.Now - (_status.Since ?? DateTimeOffset.Now))}",
         ConnectionState.Connecting => StatusServerName,
-        ConnectionState.Error => "Нажмите кнопку, чтобы попробовать снова",
+        ConnectionState.Failed => "Нажмите кнопку, чтобы попробовать снова",
         _ => IsSubscriptionUsable ? "Нажмите, чтобы защитить соединение" : SubscriptionProblem,
     };
 
@@ -488,19 +488,19 @@ public sealed class MainViewModel : ObservableObject
             if (thisDevice)
             {
                 ErrorLog.Write($"Сайт больше не видит это устройство на подписке «{snap.Find(account.SubscriptionId)?.Name}»: его отключили");
-                account.PendingChoice = ChoiceReason.AnotherUsed;
+                account.PendingChoice = ChoiceReason.OutOfSlots;
             }
 
             // Automatic choices are applied silently; only Ask hands control to the reconsider
             // callback, and the check then reports Left so servers are not fetched for a
             // subscription that may change.
             var decided = SubscriptionChoice.Decide(snap, account.SubscriptionId, account.PendingChoice);
-            if (decided.Kind == ChoiceKind.Automatic) account.Choose(decided.Subscription!.Id);
+            if (decided.Kind == ChoiceKind.Auto) account.Choose(decided.Subscription!.Id);
 
             Save();
             RaiseAccountChanged();
 
-            if (decided.Kind == ChoiceKind.Ask)
+            if (decided.Kind == ChoiceKind.NeedsPicker)
             {
                 await (_reconsider?.Invoke() ?? Task.CompletedTask);
                 return AccountCheck.Left;
@@ -661,7 +661,7 @@ public sealed class MainViewModel : ObservableObject
         }
         // Otherwise the device has no place: mark a pending choice and let the reconsider flow ask
         // the user.
-        account.PendingChoice = ChoiceReason.LimitReached;
+        account.PendingChoice = ChoiceReason.FreedSlot;
         account.DeviceConfirmed = false;
         Save();
         await (_reconsider?.Invoke() ?? Task.CompletedTask);
@@ -804,7 +804,7 @@ public sealed class MainViewModel : ObservableObject
                 try
                 {
                     string key = PingKey(e);
-                    int? ms = await CoreController.PingAsync(e.Host, e.Port, _lifetime.Token);
+                    int? ms = await LatencyProbe.PingAsync(e.Host, e.Port, _lifetime.Token);
                     return (key, ms);
                 }
                 finally { gate.Release(); }
@@ -856,7 +856,7 @@ public sealed class MainViewModel : ObservableObject
             var servers = Servers.ToList();
             foreach (var s in servers) s.SetChecking();
 
-            var result = await _controller.CheckAvailabilityAsync(servers.Select(s => s.Profile).ToList(), _lifetime.Token);
+            var result = await AvailabilityCheck.RunAsync(servers.Select(s => s.Profile).ToList(), _lifetime.Token);
             _availability = result.ToDictionary(pair => pair.Key, pair => pair.Value);
             foreach (var server in Servers)
                 server.SetAvailability(_availability.TryGetValue(server.Id, out var value) ? value : null);
@@ -910,12 +910,13 @@ public sealed class MainViewModel : ObservableObject
 
         try
         {
-            ApplyStatus(await _controller.ConnectAsync(server, _state.Options));
+            await _controller.ConnectAsync(server, _state.Options);
+            ApplyStatus(_controller.Status);
         }
         catch (CoreException ex)
         {
             ErrorText = ex.Message;
-            ApplyStatus(new CoreStatus(ConnectionState.Error, server.Id, server.Name, DateTimeOffset.Now, ex.Message));
+            ApplyStatus(new CoreStatus(ConnectionState.Failed, server.Id, server.Name, DateTimeOffset.Now, ex.Message));
         }
         finally
         {
@@ -930,7 +931,8 @@ public sealed class MainViewModel : ObservableObject
         _isBusy = true;
         try
         {
-            ApplyStatus(await _controller.DisconnectAsync());
+            await _controller.DisconnectAsync();
+            ApplyStatus(_controller.Status);
         }
         catch (CoreException ex)
         {
@@ -976,7 +978,7 @@ public sealed class MainViewModel : ObservableObject
         _status = status;
         // An error the user dismissed is not shown again until a new connection attempt clears the
         // dismissal.
-        if (status is not null && status.State == ConnectionState.Error && status.Error is { } error && error != _dismissedError)
+        if (status is not null && status.State == ConnectionState.Failed && status.Error is { } error && error != _dismissedError)
             ErrorText = error;
 
         if (wasConnected != IsConnected)
@@ -1074,7 +1076,7 @@ public sealed class MainViewModel : ObservableObject
                 vm._status = new(ConnectionState.Connecting, server?.Id, server?.Name, DateTimeOffset.Now, null);
                 break;
             case "home-error":
-                vm._status = new(ConnectionState.Error, server?.Id, server?.Name, DateTimeOffset.Now, null);
+                vm._status = new(ConnectionState.Failed, server?.Id, server?.Name, DateTimeOffset.Now, null);
                 vm._errorText = "Сервер не ответил за 20 секунд. Попробуйте другую локацию.";
                 break;
             case "home-check":

@@ -8,7 +8,7 @@ public class LinkTests
 {
     private static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
-    private static JsonObject Main(string link)
+    private static JsonObject MainOutbound(string link)
     {
         var profile = ShareLinkParser.Parse(link);
         var main = (JsonObject)JsonNode.Parse(profile.OutboundsJson)!.AsArray()[0]!;
@@ -37,7 +37,7 @@ public class LinkTests
         var profile = ShareLinkParser.Parse(link);
         Assert.Equal((protocol, host, port, name), (profile.Protocol, profile.Address, profile.Port, profile.Name));
         var (path, value) = (setting.Split('=')[0], setting.Split('=')[1]);
-        JsonNode? node = Main(link);
+        JsonNode? node = MainOutbound(link);
         foreach (var key in path.Split('.'))
             node = node?[key];
         Assert.Equal(value, node.Text());

@@ -8,7 +8,7 @@
 //   POST api/logout (Bearer)              → 204
 //   POST api/devices/release (Bearer) {subscriptionId} → {released}
 //   GET  sub/{id}                         → the subscription's servers; 403 + "x-hwid-limit: true" past the limit
-//   GET  account, account/subscriptions/{id}/devices, account/buy, support: pages for the browser
+//   GET  account, account/subscriptions/{id}/devices, account/buy, support, register, password/reset: pages for the browser
 // Devices are told apart by the X-HWID header. Every address handed out is built from the request's own host.
 using System.Collections.Concurrent;
 using System.Net;
@@ -170,6 +170,8 @@ app.MapPost("/account/subscriptions/{id}/devices/remove", async (string id, Http
 
 app.MapGet("/account/buy", () => Page("Покупка (стенд)", "<p>Стенд ничего не продаёт: подписки задаёт site.json.</p>"));
 app.MapGet("/support", () => Page("Поддержка (стенд)", "<p>Это стенд: поддержки здесь нет.</p>"));
+app.MapGet("/register", () => Page("Регистрация (стенд)", "<p>Пользователей стенда задаёт site.json.</p>"));
+app.MapGet("/password/reset", () => Page("Восстановление пароля (стенд)", "<p>Пароли стенда записаны в site.json.</p>"));
 
 app.Run();
 

@@ -24,14 +24,13 @@ public static class Emoji
     public static bool IsFlag(string emoji)
     {
         int first = CodePointAt(emoji, 0);
-        return IsRegional(first) ? emoji.Length == 4 && IsRegional(CodePointAt(emoji, 2))
-            : first == BlackFlag && emoji.Length > 2;
+        return IsRegional(first) ? IsRegionalPair(emoji) : first == BlackFlag && emoji.Length > 2;
     }
 
     /// <summary>The two letters a regional-indicator flag spells ("🇩🇪" gives "DE"); null for anything else.</summary>
     public static string? CountryCode(string emoji)
     {
-        if (emoji.Length != 4 || !IsRegional(CodePointAt(emoji, 0)) || !IsRegional(CodePointAt(emoji, 2))) return null;
+        if (!IsRegionalPair(emoji)) return null;
         return new string(new[] { (char)('A' + CodePointAt(emoji, 0) - RegionalA), (char)('A' + CodePointAt(emoji, 2) - RegionalA) });
     }
 
@@ -84,6 +83,10 @@ public static class Emoji
             or >= 0x2B00 and <= 0x2BFF or 0x00A9 or 0x00AE or 0x203C or 0x2049 or 0x2122 or 0x2139 or 0x3030 or 0x303D;
 
     private static bool IsRegional(int c) => c is >= RegionalA and <= RegionalZ;
+
+    /// <summary>Exactly two regional indicators: a country flag.</summary>
+    private static bool IsRegionalPair(string emoji) =>
+        emoji.Length == 4 && IsRegional(CodePointAt(emoji, 0)) && IsRegional(CodePointAt(emoji, 2));
 
     private static int Width(int c) => c > 0xFFFF ? 2 : 1;
 

@@ -70,8 +70,13 @@ namespace TelteVan.App
             // The elevation check runs only after the process is known to be the first instance.
             if (!IsRunAsAdministrator())
             {
-                if (!RestartAsAdmin())
-                    Shutdown();
+                // The mutex is let go and closed first, so the elevated copy is the first instance;
+                // this one shuts down either way.
+                _mutex.ReleaseMutex();
+                _mutex.Dispose();
+                _mutex = null;
+                RestartAsAdmin();
+                Shutdown();
                 return;
             }
 

@@ -183,7 +183,7 @@ namespace TelteVan.App.Views
         {
             // 컨트롤에 입력된 로그인 정보를 가져옵니다. 
             string id = UserIdBox.Text.Trim() ?? string.Empty;
-            string pw = PasswordBox.Password.Trim() ?? string.Empty;
+            string pw = PasswordBox.Password ?? string.Empty;
             // An indeterminate checkbox counts as unchecked.
             bool isAutoLogin = AutoLoginCheck.IsChecked.GetValueOrDefault();
             bool isRememberId = RememberIdCheck.IsChecked.GetValueOrDefault();

@@ -12,9 +12,11 @@ namespace TelteVan.App.Views
     public partial class ServiceDetailView : UserControl
     {
         private ServiceDetailViewModel _vm;
+        private readonly string _subId;
 
         public ServiceDetailView(string subId)
         {
+            _subId = subId;
             // If anything here throws, Loaded and Unloaded are never attached, so LoadService
             // never runs for this view.
             try
@@ -34,7 +36,13 @@ namespace TelteVan.App.Views
         private async void ServiceDetailView_Loaded(object sender, RoutedEventArgs e)
         {
             // Events are subscribed on load and removed in ServiceDetailView_Unloaded, and the two
-            // must stay paired.
+            // must stay paired. A view loaded again after Unloaded let its view model go gets a new one.
+            if (_vm == null)
+            {
+                _vm = new ServiceDetailViewModel(_subId, new DialogService());
+                DataContext = _vm;
+                Unloaded += ServiceDetailView_Unloaded;
+            }
             _vm.SubscribeEvents();
             await _vm.LoadService();
         }

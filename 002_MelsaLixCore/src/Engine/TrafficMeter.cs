@@ -65,8 +65,11 @@ public sealed class TrafficMeter
         }
         catch (NetworkInformationException)
         {
-            // The next Read then searches for the adapter by name again.
+            // The next Read then searches for the adapter by name again. A new adapter counts from
+            // zero, so the baselines move down by what was counted and the totals carry on.
             _adapter = null;
+            (_startReceived, _lastReceived) = (_startReceived - _lastReceived, 0);
+            (_startSent, _lastSent) = (_startSent - _lastSent, 0);
             return null;
         }
     }

@@ -115,16 +115,20 @@ namespace MelsaLix.Core.Xray
 
         public static XrayProcess Start(string config, Action<string> onLine)
         {
-            // Child processes inherit the "ignore Ctrl+C" flag. It must be cleared before Start,
-            // or the engine would ignore a later Ctrl+C.
-            LetChildrenHearCtrlC();
             var process = CreateProcess("run -c stdin:");
             var xray = new XrayProcess(process, onLine);
             process.OutputDataReceived += (_, e) => xray.OnLine(e.Data);
             process.ErrorDataReceived += (_, e) => xray.OnLine(e.Data);
             // An exit before the start line makes WaitForStartAsync return false.
             process.Exited += (_, _) => xray._started.TrySetResult(false);
-            process.Start();
+            // Child processes inherit the "ignore Ctrl+C" flag. It is cleared and the engine started
+            // under one hold of the gate, so a stop on another thread cannot set it in between and
+            // leave the engine ignoring a later Ctrl+C.
+            lock (ConsoleGate)
+            {
+                LetChildrenHearCtrlC();
+                process.Start();
+            }
             JobObject.Assign(process);
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();

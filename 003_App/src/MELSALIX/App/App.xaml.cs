@@ -74,11 +74,13 @@ namespace MELSALIX.App
 
             if (!IsRunAsAdministrator())
             {
-                // The elevated copy is started without the original arguments.
-                if (!RestartAsAdmin())
-                {
-                    Shutdown();
-                }
+                // The mutex is let go and closed first, so the elevated copy (started without the
+                // original arguments) is the first instance; this one shuts down either way.
+                _mutex.ReleaseMutex();
+                _mutex.Dispose();
+                _mutex = null;
+                RestartAsAdmin();
+                Shutdown();
                 return;
             }
 

@@ -55,7 +55,7 @@ public partial class MainWindow : Window
 		if (e.PropertyName != nameof(ShellViewModel.StaysOnTop) || sender is not ShellViewModel shell) return;
 		Topmost = shell.StaysOnTop;
 		if (shell.StaysOnTop && IsVisible) Activate(); // чтобы сразу не надо было кликать по окну ещё раз
-		else WindowsIntegration.SendToBack(this);
+		else if (!shell.StaysOnTop) WindowsIntegration.SendToBack(this);
 	}
 
 	private void OnSurfaceMouseDown(object sender, MouseButtonEventArgs e)

@@ -99,6 +99,7 @@ public static class PreviewRenderer
         var clock = System.Diagnostics.Stopwatch.StartNew();
 
         await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(seconds));
+        load.Stop();
 
         self.Refresh();
         // CPU time over all cores, so the percentage can pass 100: 1.5 s of CPU in 30 s reads as

@@ -96,7 +96,8 @@ public sealed class MainViewModel : ObservableObject
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _timer.Tick += (_, _) => OnTick();
 
-        ToggleConnectionCommand = new AsyncRelayCommand(ToggleConnectionAsync, () => !_isBusy && !IsCheckingAvailability && CanConnect);
+        ToggleConnectionCommand = new AsyncRelayCommand(ToggleConnectionAsync,
+            () => !_isBusy && !IsCheckingAvailability && (CanConnect || State is ConnectionState.Connected or ConnectionState.Connecting));
         CheckAvailabilityCommand = new AsyncRelayCommand(CheckAvailabilityAsync, () => Servers.Count > 0);
         OpenServersCommand = new RelayCommand(
             () =>

@@ -517,7 +517,8 @@ namespace MELSALIX.App.ViewModels
         {
             // Status events of sessions for other services are ignored, so several detail views do
             // not overwrite each other.
-            if (Service == null || state.Ctx.SubId != Service.SubId) return;
+            // A status with no session (nothing connected) belongs to no service either.
+            if (Service == null || state.Ctx?.SubId != Service.SubId) return;
 
             // UI 스레드 확인 후 설정
             if (!Application.Current.Dispatcher.CheckAccess())

@@ -165,6 +165,8 @@ namespace MELSALIX.App.ViewModels
         /// <param name="size">The number of services to retrieve per page.</param>
         public async Task LoadServices(int page, int size)
         {
+            // A load already waiting for the server is let finish, so its page is not added twice.
+            if (IsLoading) return;
             IsLoading = true;
             CurrentPage = page;
             PageSize = size;
@@ -189,10 +191,9 @@ namespace MELSALIX.App.ViewModels
             }
 
             IsMoreLoading = true;
-            // The page number is advanced before the request and is not rolled back if the request
-            // fails.
-            CurrentPage = CurrentPage + 1; ;
-            await LoadServicesApi(CurrentPage, PageSize);
+            // The page number is advanced only once the request has succeeded, so a failed page is
+            // asked for again on the next load.
+            await LoadServicesApi(CurrentPage + 1, PageSize);
             IsMoreLoading = false;
         }
 
@@ -206,10 +207,11 @@ namespace MELSALIX.App.ViewModels
                 TotalElements = res?.Pagination.TotalElements ?? 0;
                 TotalPages = res?.Pagination.TotalPages ?? 0;
 
-                foreach (var s in res?.Data)
+                foreach (var s in res?.Data ?? Enumerable.Empty<Service>())
                 {
                     Services.Add(Map(s));
                 }
+                CurrentPage = page;
 
                 // The whole list is re-sorted after every page, so appended items can move in
                 // among earlier ones: used first, then connected. The LINQ ordering is stable, so

@@ -217,7 +217,7 @@ namespace MELSALIX.App.Views
 		private async void LoginButton_Click(object sender, RoutedEventArgs e)
 		{
 			var id = UserIdBox.Text.Trim() ?? string.Empty;
-			var password = PasswordBox.Password.Trim() ?? string.Empty;
+			var password = PasswordBox.Password ?? string.Empty;
 			var chk = AutoLoginCheck.IsChecked.GetValueOrDefault();
 			await _loginViewModel?.Login(id, password, false, chk);
 		}
@@ -234,12 +234,12 @@ namespace MELSALIX.App.Views
 
 		private void SignupLink_MouseLeftButtonDown(object sender, RoutedEventArgs e)
 		{
-			Process.Start("https://portal.example/signup");
+			Process.Start(new ProcessStartInfo("https://portal.example/signup") { UseShellExecute = true });
 		}
 
 		private void FindAccountLink_MouseLeftButtonDown(object sender, RoutedEventArgs e)
 		{
-			Process.Start("https://portal.example/find-user/id");
+			Process.Start(new ProcessStartInfo("https://portal.example/find-user/id") { UseShellExecute = true });
 		}
 
 		private void MiniMizeButton_Click(object sender, RoutedEventArgs e)

@@ -126,8 +126,16 @@ namespace MELSALIX.App.Views.Fragments
         }
         private void HomePageLink_Click(object sender, RoutedEventArgs e)
         {
-            // A null HomeURL becomes an empty string passed to Process.Start.
-            System.Diagnostics.Process.Start(SecureSettings.Options.HomeURL ?? "");
+            try
+            {
+                // The page opens through the shell. A null HomeURL becomes an empty string, which
+                // Process.Start refuses; the error is logged.
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(SecureSettings.Options.HomeURL ?? "") { UseShellExecute = true });
+            }
+            catch (System.Exception ex)
+            {
+                LogManager.Instance.Log($"HomePageLink_Click error: {ex.Message}");
+            }
         }
     }
 }

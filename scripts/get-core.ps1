@@ -2,7 +2,7 @@
 # xray.exe (with its geo files) from the Xray-core releases, wintun.dll (amd64) from wintun.net.
 #   powershell -ExecutionPolicy Bypass -File scripts\get-core.ps1 [-ProgramDir <folder of MELSALIX.exe>]
 param(
-    [string]$ProgramDir = (Join-Path $PSScriptRoot "..\003_App\bin\Debug\net48"),
+    [string]$ProgramDir = (Join-Path $PSScriptRoot "..\MelsaLix.App\bin\Debug\net48"),
     [string]$XrayUrl = "https://github.com/XTLS/Xray-core/releases/latest/download/Xray-windows-64.zip",
     [string]$WintunUrl = "https://www.wintun.net/builds/wintun-0.14.1.zip"
 )

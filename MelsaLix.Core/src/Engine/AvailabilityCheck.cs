@@ -94,11 +94,11 @@ public static class AvailabilityCheck
     {
         var byTag = outbounds.OfType<JsonObject>().ToDictionary(o => Json.Text(o["tag"]));
         JsonArray unit = [];
-        var member0 = (member.DeepClone() as JsonObject)!;
+        var server = (member.DeepClone() as JsonObject)!;
         // The checked node is always tagged "server"; Config builds its routing rule on this name.
-        member0["tag"] = "server";
-        unit.Add(member0);
-        Queue<JsonObject> queue = new([member0]);
+        server["tag"] = "server";
+        unit.Add(server);
+        Queue<JsonObject> queue = new([server]);
         HashSet<string> taken = [];
         while (queue.Count > 0)
         {

@@ -173,14 +173,14 @@ public sealed class CoreHost : IDisposable
                     : $"Не удалось убрать застрявший адаптер «{adapter}»: " +
                       $"{new System.ComponentModel.Win32Exception(code).Message} (код {code})";
                 Log.Add(note);
-                ErrorLog.Write(note, null, null);
+                ErrorLog.Write(note);
             }
 
             options.AdapterName = WintunAdapters.FreeName();
         }
         catch (Exception ex)
         {
-            ErrorLog.Write("Не удалось проверить адаптеры туннеля", ex, null);
+            ErrorLog.Write("Не удалось проверить адаптеры туннеля", ex);
         }
     }
 
@@ -211,12 +211,12 @@ public sealed class CoreHost : IDisposable
             foreach (var problem in problems)
             {
                 Log.Add(problem);
-                ErrorLog.Write(problem, null, null);
+                ErrorLog.Write(problem);
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            ErrorLog.Write("Не удалось перевести в туннель соединения, открытые до него", ex, null);
+            ErrorLog.Write("Не удалось перевести в туннель соединения, открытые до него", ex);
         }
     }
 

@@ -104,13 +104,13 @@ public static class LatencyProbe
         // брошенной задачи наблюдаем продолжением
         try
         {
-            System.Threading.Tasks.Task<IPAddress[]> lookup = Dns.GetHostAddressesAsync(host);
-            if (await System.Threading.Tasks.Task.WhenAny(lookup, System.Threading.Tasks.Task.Delay(3000))
+            Task<IPAddress[]> lookup = Dns.GetHostAddressesAsync(host);
+            if (await Task.WhenAny(lookup, Task.Delay(3000))
                     .ConfigureAwait(false) != lookup)
             {
                 // Observing the abandoned lookup's exception keeps it from surfacing as an
                 // unobserved task exception.
-                lookup.ContinueWith(t => t.Exception, System.Threading.Tasks.TaskScheduler.Default);
+                lookup.ContinueWith(t => t.Exception, TaskScheduler.Default);
                 return null;
             }
             return (await lookup.ConfigureAwait(false))
@@ -144,13 +144,13 @@ public static class LatencyProbe
             int? best = null;
             for (var spin = 0; spin < EchoSpins; spin++)
             {
-                var sent = IcmpSendEcho2Ex(handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
+                var replies = IcmpSendEcho2Ex(handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
                     source is null ? 0 : ToUInt(source), ToUInt(destination),
                     EchoData, (ushort)EchoData.Length, IntPtr.Zero, buffer, (uint)replySize, EchoTimeoutMs);
 
                 // IcmpStatus > 0 — свой код Win32 (DEST_HOST_UNREACHABLE, TTL_EXPIRED...):
                 // пакет ушёл, но до сервера не дошёл
-                if (sent == 0 || Marshal.ReadInt32(buffer, 4) != 0)
+                if (replies == 0 || Marshal.ReadInt32(buffer, 4) != 0)
                 {
                     continue;
                 }

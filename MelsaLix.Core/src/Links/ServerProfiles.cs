@@ -37,10 +37,10 @@ internal static class ServerProfiles
 
         // A JsonNode can have only one parent, so an outbound that already belongs to another
         // array or object makes Add throw.
-        var extra = new JsonArray();
+        var array = new JsonArray();
         foreach (var o in outbounds)
-            extra.Add(o);
-        var json = extra.ToJsonString();
+            array.Add(o);
+        var json = array.ToJsonString();
         var routingJson = routing?.ToJsonString();
         // content address: same outbounds and routing → same ID
         var id = "s" + Compat.Sha256Hex(routingJson is null ? json : json + "\n" + routingJson)[..12];
@@ -81,8 +81,8 @@ internal static class ServerProfiles
         // settings itself.
         if (settings["vnext"] is JsonArray vnext && vnext.Count > 0 && vnext[0] is JsonObject first)
             server = first;
-        else if (settings["servers"] is JsonArray servers && servers.Count > 0 && servers[0] is JsonObject first1)
-            server = first1;
+        else if (settings["servers"] is JsonArray servers && servers.Count > 0 && servers[0] is JsonObject firstServer)
+            server = firstServer;
         else if (settings["peers"] is JsonArray peers && peers.Count > 0 && peers[0] is JsonObject peer)
         {
             var endpoint = Json.Text(peer["endpoint"]);

@@ -24,8 +24,7 @@ public static class ShareLinkParser
     public static ServerProfile Parse(string link)
     {
         // The description is removed before dispatch so the parsers never see the parameter.
-        var (source, split_description) = SplitDescription(link.Trim());
-        link = source;
+        (link, var description) = SplitDescription(link.Trim());
         // Only the lowercased copy is used for matching, so user ids and passwords keep their
         // case.
         var (main, name) = link.ToLowerInvariant() switch
@@ -37,7 +36,7 @@ public static class ShareLinkParser
             var scheme when scheme.StartsWith("trojan://") => ParseTrojan(LinkUri.Parse(link)),
             _ => throw new FormatException("Неподдерживаемый тип ссылки")
         };
-        return ServerProfiles.Create(main, name, [], split_description);
+        return ServerProfiles.Create(main, name, [], description);
     }
 
     /// Custom profile description on the link: `link?serverDescription=text`.
@@ -91,15 +90,15 @@ public static class ShareLinkParser
         if (payload.IndexOf('@') >= 0)
         {
             var link = LinkUri.Parse(text);
-            JsonObject newFormat = new()
+            JsonObject server = new()
             {
                 ["address"] = link.Host,
                 ["port"] = link.RequirePort(),
                 ["id"] = link.UserInfo,
             };
             if (link.Q("encryption") is {Length: > 0} security)
-                newFormat["security"] = security; // VMess: the link's encryption goes into "security"
-            return (Outbound("vmess", newFormat, StreamSettings.FromQuery(link)), link.Fragment);
+                server["security"] = security; // VMess: the link's encryption goes into "security"
+            return (Outbound("vmess", server, StreamSettings.FromQuery(link)), link.Fragment);
         }
         return ParseLegacyVmess(payload);
     }
@@ -120,7 +119,7 @@ public static class ShareLinkParser
         }
 
         string S(string key) => Json.Text(json[key]).Trim();
-        string net = S("net") is {Length: > 0} j ? j : "raw";
+        string net = S("net") is {Length: > 0} value ? value : "raw";
         // the old format writes the type of header / service mode in the same place
         var headerOrMode = S("type") == "none" ? "" : S("type");
         var query = new Dictionary<string, string> {["type"] = net};
@@ -166,14 +165,14 @@ public static class ShareLinkParser
             RawPort = S("port"),
             Query = query,
         };
-        JsonObject outbound = new()
+        JsonObject server = new()
         {
             ["address"] = S("add"),
             ["port"] = link.RequirePort(),
             ["id"] = S("id"),
             ["security"] = S("scy") is {Length: > 0} scy ? scy : "auto",
         };
-        return (Outbound("vmess", outbound, StreamSettings.FromQuery(link)), S("ps"));
+        return (Outbound("vmess", server, StreamSettings.FromQuery(link)), S("ps"));
     }
 
     private static (JsonObject Main, string Name) ParseShadowsocks(string text)

@@ -22,10 +22,10 @@ namespace MelsaLix.Core.Subscriptions
             List<ServerProfile> result = new();
             // A lone object is handled as a one-element array. A null root yields one null item,
             // which is skipped below.
-            JsonArray arrays = root as JsonArray ?? new JsonArray { root };
-            foreach (JsonNode? item in arrays)
+            JsonArray items = root as JsonArray ?? new JsonArray { root };
+            foreach (JsonNode? item in items)
             {
-                if (item is not JsonObject obj)
+                if (item is not JsonObject entry)
                 {
                     continue;
                 }
@@ -33,19 +33,19 @@ namespace MelsaLix.Core.Subscriptions
                 {
                     // A full config becomes a profile, and a bare outbound with a protocol becomes
                     // a single-server profile. Any other object is skipped without an error.
-                    if (obj["outbounds"] is JsonArray outbounds)
+                    if (entry["outbounds"] is JsonArray outbounds)
                     {
-                        result.Add(FromConfig(obj, outbounds));
+                        result.Add(FromConfig(entry, outbounds));
                     }
-                    else if (obj["protocol"] != null)
+                    else if (entry["protocol"] != null)
                     {
                         result.Add(ServerProfiles.Create(
-                            (JsonObject)obj.DeepClone(), Json.Text(obj["tag"]), Array.Empty<JsonObject>()));
+                            (JsonObject)entry.DeepClone(), Json.Text(entry["tag"]), Array.Empty<JsonObject>()));
                     }
                 }
                 catch (FormatException error)
                 {
-                    errors.Add(Json.Text(obj["remarks"]) + ": " + error.Message);
+                    errors.Add(Json.Text(entry["remarks"]) + ": " + error.Message);
                 }
             }
             return result;
@@ -90,8 +90,7 @@ namespace MelsaLix.Core.Subscriptions
 
         private static ServerProfile FromConfig(JsonObject config, JsonArray outboundArray)
         {
-            ConfigImport importer = new(config, outboundArray.OfType<JsonObject>().ToList());
-            return importer.Build();
+            return new ConfigImport(config, outboundArray.OfType<JsonObject>().ToList()).Build();
         }
 
         private static bool IsProxy(JsonObject outbound)
@@ -174,7 +173,7 @@ namespace MelsaLix.Core.Subscriptions
                 // if it is a proxy, otherwise the first proxy outbound. With no proxy at all, the
                 // config is reported as an error.
                 List<JsonObject> members = _main?.Members
-                    ?? new List<JsonObject>(1)
+                    ?? new List<JsonObject>
                     {
                         _byTag.TryGetValue("proxy", out JsonObject? p) && IsProxy(p)
                         ? p
@@ -201,7 +200,7 @@ namespace MelsaLix.Core.Subscriptions
                 string matcher = Json.Text(_config["routing"]?["domainMatcher"]);
                 if (matcher == "hybrid" || matcher == "linear")
                 {
-                    routing["domainMatcher"] = Json.Text(_config["routing"]!["domainMatcher"]);
+                    routing["domainMatcher"] = matcher;
                 }
                 // Rules are read before the balancer definitions below. Reading them creates the
                 // exit copies and the extra balancers. Definition resolves costs and fallback

@@ -123,7 +123,7 @@ public static class WintunAdapters
     }
 
     /// <summary>Первое из имён, которым не занят работающий адаптер; если заняты все - имя по умолчанию.</summary>
-    public static string FreeName() => CoreOptions.AdapterNames.FirstOrDefault(n => !InUse(n)) ?? "MELSALIX";
+    public static string FreeName() => CoreOptions.AdapterNames.FirstOrDefault(n => !InUse(n)) ?? CoreOptions.AdapterNames[0];
 
     /// <summary>
     /// Адаптер с этим именем занят, если для его GUID существует имя устройства.

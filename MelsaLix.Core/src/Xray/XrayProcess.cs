@@ -154,7 +154,7 @@ namespace MelsaLix.Core.Xray
             if (!await Task.Run(() => StopWithCtrlC(_process, Exited)).ConfigureAwait(false))
             {
                 if (!_process.HasExitedSafely())
-                    ErrorLog.Write("Ядро не остановилось по Ctrl+C за 5 секунд — завершаем принудительно", null, null);
+                    ErrorLog.Write("Ядро не остановилось по Ctrl+C за 5 секунд — завершаем принудительно");
                 TryKill(_process);
             }
 

@@ -38,16 +38,16 @@ public partial class App : Application
 			catch (Exception error) { File.WriteAllText(Path.Combine(icons, "error.txt"), error.ToString()); Shutdown(1); }
 			return;
 		}
-		if (e.Args is ["--render-preview", var directory2, ..])
+		if (e.Args is ["--render-preview", var outputPath, ..])
 		{
 			try
 			{
 				// The screen defaults to "login"; the fourth argument picks a motion level, and an
 				// unparsable one gives null.
-				PreviewRenderer.Render(directory2, e.Args.Length > 2 ? e.Args[2] : "login", Level(e.Args, 3));
+				PreviewRenderer.Render(outputPath, e.Args.Length > 2 ? e.Args[2] : "login", Level(e.Args, 3));
 				Shutdown();
 			}
-			catch (Exception error) { File.WriteAllText(directory2 + ".error.txt", error.ToString()); Shutdown(1); }
+			catch (Exception error) { File.WriteAllText(outputPath + ".error.txt", error.ToString()); Shutdown(1); }
 			return;
 		}
 		if (e.Args is ["--measure-cpu", var idleRaw, var path, ..])
@@ -188,8 +188,8 @@ public partial class App : Application
 		public static Launch Parse(string[] args)
 		{
 			// --tray and --reconnect count only together with a valid --after-update pid.
-			var next = Array.IndexOf(args, "--after-update");
-			var pid = next >= 0 && next + 1 < args.Length && int.TryParse(args[next + 1], out var value) ? (int?)value : null;
+			var index = Array.IndexOf(args, "--after-update");
+			var pid = index >= 0 && index + 1 < args.Length && int.TryParse(args[index + 1], out var value) ? (int?)value : null;
 			return new(pid, pid is not null && args.Contains("--tray"), pid is not null && args.Contains("--reconnect"));
 		}
 	}

@@ -110,9 +110,9 @@ public static class ColorEmoji
             group.Children.Add(new GeometryDrawing(Brushes.Transparent, null, new RectangleGeometry(new(0, -_ascent * 64, 64, 64))));
             for (var i = layers.Start; i < layers.Start + layers.Count; i++)
             {
-                var (glyph0, colour) = _layers[i];
+                var (layerGlyph, colour) = _layers[i];
                 //outline at 64 units per em, matching the rectangle above
-                var geometry = _typeface.GetGlyphOutline(glyph0, 64, 64);
+                var geometry = _typeface.GetGlyphOutline(layerGlyph, 64, 64);
                 // Any colour index past the palette falls back to white. This includes 0xFFFF,
                 // which COLR uses to mean the text foreground colour.
                 var brush = new SolidColorBrush(colour < _palette.Length ? _palette[colour] : Colors.White);

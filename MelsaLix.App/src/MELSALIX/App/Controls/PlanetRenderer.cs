@@ -8,8 +8,8 @@ internal sealed class PlanetRenderer
 {
     public const double Bleed = 48, StillTime = 7.2, LoopStart = 3.4, LoopLength = 11;
     const double Step = 3.6, Tau = Math.PI * 2, Rad = Math.PI / 180, Cam = 5.2, Spin = 0.08267349088394192, Lon0 = 38,
-        Pitch = 0.4188790204786391, Roll = -0.22689280275926285, RingR = 1.34, RingTiltX = -1.117010721276371,
-        RingTiltY = 0, RingRoll = 0.3839724354387525, FlarePeriod = 11, SeaAlpha = 0.17, DotFlattening = 0.975;
+        Pitch = 24 * Rad, Roll = -13 * Rad, RingR = 1.34, RingTiltX = -64 * Rad,
+        RingTiltY = 0, RingRoll = 22 * Rad, FlarePeriod = 11, SeaAlpha = 0.17, DotFlattening = 0.975;
     const int ArcSlots = 4, GlowSize = 64, SampleCount = 8;
     const string LandMask = "CMD57+P/AY//PwAA3T8AAAAEDAAAAAAAAAAAAAAAAAAAAAAAAAAAAAQAAAAAAAAAAwAAAAAAAAAwAAAAAAAQAAAwAAAAAACAAAAADgAAAAAAgwAAAB4AQAAAEA4AAADgAwA4AAD8BwAAAPADAD4AAPwHAAAAgB8A8BMAwH8AAAAA+AcAPwIA8A8QAAAA/gMAfwMAwAUAAAAA/wcA/gQAAAIAAAAA/D8A8AcAAAQBAAAA8P8BwD8AAAAOAAAAAP4HAPwHANgQAAAAAOAfAMD/AEBOAAAAAAD8AWD+HwAIAQAAAADwA4D//wCBAAAAAABAAAD+/wMERwAAAAAwAAD8/w6MRwAAAABMBAD+fx/OAQAAAIABAMD/9/H/AAAAABwAAPzf/f8HAAAA/wEA/P7//wEAAMB/AIAH/v+fAQCA/wEA0e//LwAA4P8AYFj9/wMAgP8DgN/9/wsAwP8F8P//PwDA/wP4//8PIPwdAP3/jyA/A7D//4X/SaD//wugfAAAMN4h/AfBAAfAEwAcAAAA";
 
@@ -88,7 +88,7 @@ internal sealed class PlanetRenderer
         // Both matrices are rebuilt every frame from time and tilt, so nothing drifts between
         // frames.
         Rotation(_m, SpinAt(t) + _tiltY * 0.3, Pitch - _tiltX * 0.2, Roll);
-        Rotation(_ringM, RingTiltY + _tiltY * SeaAlpha, RingTiltX - _tiltX * 0.13, RingRoll + _tiltY * 0.05);
+        Rotation(_ringM, RingTiltY + _tiltY * 0.17, RingTiltX - _tiltX * 0.13, RingRoll + _tiltY * 0.05);
         // _cur must point at the globe matrix before the arcs draw, because Project reads _cur and
         // DrawRing only swaps it while it runs.
         _cur = _m;
@@ -133,7 +133,7 @@ internal sealed class PlanetRenderer
         {
             // The destination is packed to the region's width: o starts at row (y - Y0) times the
             // region width, so bgra must hold at least W*H*4 bytes.
-            for (int x = region.X0, m = (y * _px + region.X0) * 4, o = ((y - region.Y0) * (region.X1 - region.X0) + region.X0 - region.X0) * 4;
+            for (int x = region.X0, m = (y * _px + region.X0) * 4, o = (y - region.Y0) * (region.X1 - region.X0) * 4;
                 x < region.X1; x++, m += 4, o += 4)
             {
                 // The float buffer is premultiplied RGBA. The output is BGRA, so red and blue swap
@@ -544,19 +544,19 @@ internal sealed class PlanetRenderer
             for (var yy = top; yy <= bottom; yy++)
                 for (var xx = first; xx <= last; xx++)
                 {
-                    var i2 = yy * _px + xx;
+                    var pixel = yy * _px + xx;
                     // Bits are OR-ed across segments, so a sample covered by two segments counts
                     // once.
-                    int butt = _unionMask[i2];
+                    int bits = _unionMask[pixel];
                     for (var bit = 0; bit < SampleCount; bit++)
                     {
                         var px = xx + 0.5 + SampleX[bit] - ax;
                         var py = yy + 0.5 + SampleY[bit] - ay;
                         var along = lenSq > 0 ? Math.Max(0, Math.Min(1, (px * dx + py * dy) / lenSq)) : 0;
                         double ox = px - dx * along, oy = py - dy * along;
-                        if (ox * ox + oy * oy <= halfSq) butt |= 1 << bit;
+                        if (ox * ox + oy * oy <= halfSq) bits |= 1 << bit;
                     }
-                    _unionMask[i2] = (byte)butt;
+                    _unionMask[pixel] = (byte)bits;
                 }
             minX = Math.Min(minX, first);
             minY = Math.Min(minY, top);
@@ -574,9 +574,9 @@ internal sealed class PlanetRenderer
             for (var xx = minX; xx <= maxX; xx++)
             {
                 var i = yy * _px + xx;
-                var butt = _unionMask[i];
-                if (butt == 0) continue;
-                AddPixel(main, i * 4, SampleBits[butt] / 8f, sr, sg, sb, sa);
+                var bits = _unionMask[i];
+                if (bits == 0) continue;
+                AddPixel(main, i * 4, SampleBits[bits] / 8f, sr, sg, sb, sa);
                 // The mask is cleared as it is spent. Between calls _unionMask must stay all zero.
                 _unionMask[i] = 0;
             }
@@ -604,14 +604,14 @@ internal sealed class PlanetRenderer
                 if (rest <= 0) continue;
                 var span = Math.Sqrt(rest);
                 var shift = 0.5 + SampleX[bit];
-                var flag = (byte)(1 << bit);
+                var sampleBit = (byte)(1 << bit);
                 for (int x = Math.Max(first, (int)Math.Floor(cx - span - shift)), end = Math.Min(last, (int)Math.Ceiling(cx + span - shift));
                     x <= end; x++)
                 {
                     var dx = x + shift - cx;
                     // Each sample row sets the bits of the pixels whose sample point falls inside
                     // the disk.
-                    if (dx * dx < rest) mask[row + x] |= flag;
+                    if (dx * dx < rest) mask[row + x] |= sampleBit;
                 }
             }
         }
@@ -761,7 +761,7 @@ internal sealed class PlanetRenderer
         var land = new List<double>();
         var sea = new List<double>();
         // 50 rows of 3.6° span 180° of latitude.
-        var rows = (int)JsRound(50);
+        var rows = 50;
         var polar = Sphere(28, Lon0);
         var index = 0;
         for (var row = 0; row < rows; row++)
@@ -811,8 +811,8 @@ internal sealed class PlanetRenderer
                 var along = Smooth(-0.35, 0.95, (nx * 0.86 + ny * 0.42) / (dist == 0 ? 1 : dist));
                 var outside = Math.Max(0, dist - 1);
                 var halo = (Math.Exp(-outside * 13) * (0.1 + 0.62 * along)
-                    + Math.Exp(-outside * LoopStart) * (0.03 + 0.1 * along)) * (1 - Smooth(1.15, 1.6, dist));
-                double ba = 0, bg = 0, bb = 0, ink = 0;
+                    + Math.Exp(-outside * 3.4) * (0.03 + 0.1 * along)) * (1 - Smooth(1.15, 1.6, dist));
+                double br = 0, bg = 0, bb = 0, ink = 0;
                 // Shading extends 1.5 pixels past the edge so the antialiased rim has colour.
                 if (dist < 1 + 1.5 / r)
                 {
@@ -821,9 +821,9 @@ internal sealed class PlanetRenderer
                     var eL = Math.Max(0, nx * RimLight.X + ny * RimLight.Y + nz * RimLight.Z);
                     var fr = Math.Pow(1 - nz, 2.4);
                     var spec = Math.Max(0, nx * keyUnit.X + ny * keyUnit.Y + nz * keyUnit.Z);
-                    spec = Math.Pow(spec, 64) * SeaAlpha + Math.Pow(spec, 8) * 0.032;
+                    spec = Math.Pow(spec, 64) * 0.17 + Math.Pow(spec, 8) * 0.032;
                     var sea = Smooth(-0.35, 0.95, nx * 0.86 + ny * 0.42);
-                    ba = 0.02 + 0.05 * dL + fr * (0.1 * sea + 0.32 * dL) + spec * 0.6;
+                    br = 0.02 + 0.05 * dL + fr * (0.1 * sea + 0.32 * dL) + spec * 0.6;
                     bg = 0.03 + 0.072 * dL + fr * (0.4 * sea + 0.36 * dL) + spec * 0.78;
                     bb = 0.058 + 0.12 * dL + fr * (1 * sea + 0.44 * dL) + spec;
                     ink = 0.965;
@@ -840,19 +840,19 @@ internal sealed class PlanetRenderer
                 var alpha = clip * ink + haloL;
                 if (alpha > 0.002)
                     StorePixel(body, o,
-                        255 * Clamp01((ba * clip * ink + 0.16 * haloL) / alpha),
+                        255 * Clamp01((br * clip * ink + 0.16 * haloL) / alpha),
                         255 * Clamp01((bg * clip * ink + 0.56 * haloL) / alpha),
                         255 * Clamp01((bb * clip * ink + 1 * haloL) / alpha),
                         255 * alpha);
             }
         // The sprite is centered on a fractional pixel position. Resample moves it onto whole
-        // pixels from i1, with width i2, and that square is what DrawBodyAndDots and Render treat
-        // as the body area.
+        // pixels from x0, with width `width`, and that square is what DrawBodyAndDots and Render
+        // treat as the body area.
         var origin = _cx * _scale - size / 2.0;
-        var i1 = (int)Math.Floor(origin);
-        var i2 = (int)Math.Ceiling(origin + size) - i1;
-        return (Resample(body, size, origin, i1, i2),
-            Resample(light, size, origin, i1, i2), i1, i2);
+        var x0 = (int)Math.Floor(origin);
+        var width = (int)Math.Ceiling(origin + size) - x0;
+        return (Resample(body, size, origin, x0, width),
+            Resample(light, size, origin, x0, width), x0, width);
     }
 
     static float[] Resample(float[] sprite, int size, double origin, int x0, int w)
@@ -1009,8 +1009,8 @@ internal sealed class PlanetRenderer
     /// The constant sin term makes the wobble start at zero, and the exponential adds an opening
     /// swing that dies out over about a second.
     /// </summary>
-    static double SiteSpinAt(double t) => -0.6632251157578453 + Spin * t
-        - 0.42 * Math.Sin(Spin * t + 0.4188790204786391) + 0.42 * Math.Sin(0.4188790204786391) - 0.85 * Math.Exp(-t / 0.8);
+    static double SiteSpinAt(double t) => -Lon0 * Rad + Spin * t
+        - 0.42 * Math.Sin(Spin * t + 24 * Rad) + 0.42 * Math.Sin(24 * Rad) - 0.85 * Math.Exp(-t / 0.8);
 
     readonly struct Vec3(double x, double y, double z)
     {

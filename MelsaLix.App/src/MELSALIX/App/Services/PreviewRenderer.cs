@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using MelsaLix.App.Controls;
 using MelsaLix.App.ViewModels;
-using Environment = System.Environment;
 
 namespace MelsaLix.App.Services;
 
@@ -48,7 +47,7 @@ public static class PreviewRenderer
 
         if(level is null)
             foreach(PlanetView planet in Descendants<PlanetView>((FrameworkElement)window.Content))
-                planet.ShowFrame(7.2);
+                planet.ShowFrame(PlanetRenderer.StillTime);
 
         Wait(TimeSpan.FromSeconds(0.1));
         // Twice the size at 192 dpi gives a 2x image; a 400×300 window becomes 800×600 pixels. The
@@ -131,29 +130,29 @@ public static class PreviewRenderer
     }
 
     /// <summary>Draws the planet at several moments into PNGs and notes what each frame cost.</summary>
-    /// <param name="args">Frame times, comma separated, then base, spin and the gaze offsets.</param>
+    /// <param name="args">Frame times, comma separated, then box, scale and the gaze offsets.</param>
     public static void RenderPlanet(string outputDir, string[] args)
     {
         static string Text(double at) => at.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
         // Each value is parsed with the invariant culture, so "7.2" reads the same on every
         // locale. Text that is not a number throws.
-        double[] angles = (args.ElementAtOrDefault(0) ?? "7.2").Split(',')
+        double[] frameTimes = (args.ElementAtOrDefault(0) ?? "7.2").Split(',')
             .Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-        double baseTest = double.Parse(args.ElementAtOrDefault(1) ?? "190", System.Globalization.CultureInfo.InvariantCulture);
-        double spin = double.Parse(args.ElementAtOrDefault(2) ?? "2", System.Globalization.CultureInfo.InvariantCulture);
+        double box = double.Parse(args.ElementAtOrDefault(1) ?? "190", System.Globalization.CultureInfo.InvariantCulture);
+        double scale = double.Parse(args.ElementAtOrDefault(2) ?? "2", System.Globalization.CultureInfo.InvariantCulture);
         double gazeX = double.Parse(args.ElementAtOrDefault(3) ?? "0", System.Globalization.CultureInfo.InvariantCulture);
         double gazeY = double.Parse(args.ElementAtOrDefault(4) ?? "0", System.Globalization.CultureInfo.InvariantCulture);
         // The gaze part is added only when an offset is set; 0.5 and 0 give "_m0.5x0".
         string gaze = gazeX != 0 || gazeY != 0 ? "_m" + Text(gazeX) + "x" + Text(gazeY) : "";
         Directory.CreateDirectory(outputDir);
         var times = new System.Collections.Generic.List<string>();
-        foreach(double shadow in angles)
+        foreach(double time in frameTimes)
         {
             // A fresh renderer per frame, so each time includes the cost of a first draw.
-            var planet = new PlanetRenderer(baseTest, spin);
+            var planet = new PlanetRenderer(box, scale);
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            planet.Render(shadow, 100, gazeX, gazeY);
+            planet.Render(time, 100, gazeX, gazeY);
             double ms = clock.Elapsed.TotalMilliseconds;
             int side = planet.PixelSize;
             // Four bytes a pixel, matching the side * 4 stride below.
@@ -166,16 +165,16 @@ public static class PreviewRenderer
             encoder.Frames.Add(BitmapFrame.Create(new System.Windows.Media.Imaging.FormatConvertedBitmap(
                 source, System.Windows.Media.PixelFormats.Bgra32, null, 0)));
             // With the defaults this is "b190_s2_t7.2.png".
-            string file = "b" + Text(baseTest) + "_s" + Text(spin) + gaze + "_t" + Text(shadow) + ".png";
+            string file = "b" + Text(box) + "_s" + Text(scale) + gaze + "_t" + Text(time) + ".png";
             using(FileStream stream = File.Create(Path.Combine(outputDir, file)))
                 encoder.Save(stream);
             times.Add($"{file}  {ms:0.00} ms");
         }
 
         // One more planet, drawn frame after frame, to know what one frame costs once the code is warm.
-        var steady = new PlanetRenderer(baseTest, spin);
+        var steady = new PlanetRenderer(box, scale);
         var watch = System.Diagnostics.Stopwatch.StartNew();
-        // 300 steps of 1/60 s, five seconds of animation, with the shadow moving from 3 to about
+        // 300 steps of 1/60 s, five seconds of animation, with the time moving from 3 to about
         // 7.98.
         for(int tick = 0; tick < 300; tick++)
             steady.Render(3 + tick / 60.0, 1 / 60.0, gazeX, gazeY);

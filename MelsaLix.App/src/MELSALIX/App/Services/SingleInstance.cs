@@ -5,7 +5,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using Environment = System.Environment;
 
 namespace MelsaLix.App.Services;
 

@@ -230,7 +230,7 @@ public sealed class MainViewModel : ObservableObject
         {
             if (!SetProperty(ref _isCheckingAvailability, value)) return;
             OnPropertyChanged(nameof(CheckButtonText));
-            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+            CommandManager.InvalidateRequerySuggested();
         }
     }
 
@@ -262,7 +262,7 @@ public sealed class MainViewModel : ObservableObject
         {
             if (!SetProperty(ref _isRefreshing, value)) return;
             OnPropertiesChanged(nameof(LocationTitle), nameof(LocationSubtitle));
-            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+            CommandManager.InvalidateRequerySuggested();
         }
     }
 
@@ -439,10 +439,9 @@ public sealed class MainViewModel : ObservableObject
                 // ever fetched; stale servers of a subscription that failed to refresh are kept.
                 if (refreshed || _state.Subscription is null)
                 {
-                    bool got = refreshed;
                     // The non-short-circuit & still runs the fetch when the account refresh failed
                     // but nothing was stored yet.
-                    refreshed = got & await FetchServersAsync(silent);
+                    refreshed &= await FetchServersAsync(silent);
                 }
             }
             if (!_lifetime.IsCancellationRequested)
@@ -578,7 +577,7 @@ public sealed class MainViewModel : ObservableObject
         return fetched is null
             || fetched.SubscriptionId != current.Id
             || fetched.Url != current.Model.Url
-            || fetched.Format < 2
+            || fetched.Format < SubscriptionState.CurrentFormat
             || DateTimeOffset.Now - fetched.UpdatedAt >= ServersInterval;
     }
 
@@ -763,7 +762,7 @@ public sealed class MainViewModel : ObservableObject
         if (Servers.SelectMany(s => s.Endpoints).Any(e => !_pings.ContainsKey(PingKey(e))) && _nextPing != DateTimeOffset.MaxValue)
             _nextPing = DateTimeOffset.Now;
         OnPropertiesChanged(nameof(ServersCountText), nameof(CanConnect));
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
     }
 
     /// <summary>
@@ -922,7 +921,7 @@ public sealed class MainViewModel : ObservableObject
         finally
         {
             _isBusy = false;
-            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+            CommandManager.InvalidateRequerySuggested();
         }
     }
 
@@ -943,7 +942,7 @@ public sealed class MainViewModel : ObservableObject
         finally
         {
             _isBusy = false;
-            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+            CommandManager.InvalidateRequerySuggested();
         }
     }
 
@@ -992,7 +991,7 @@ public sealed class MainViewModel : ObservableObject
         if (changed)
         {
             RaiseStatusChanged();
-            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+            CommandManager.InvalidateRequerySuggested();
         }
     }
 

@@ -15,10 +15,10 @@ namespace MelsaLix.App.ViewModels;
 [Obfuscation(Exclude = true, ApplyToMembers = true)]   // имена членов — контракт с WPF-биндингами
 public sealed class PickSubscriptionViewModel : ObservableObject
 {
-    private readonly System.Func<string, Task>? _choose;
-    private readonly System.Func<Task>? _signOut;
-    private readonly System.Action<string>? _openOutside;
-    private readonly System.Func<Task<AccountSnapshot>>? _refresh;
+    private readonly Func<string, Task>? _choose;
+    private readonly Func<Task>? _signOut;
+    private readonly Action<string>? _openOutside;
+    private readonly Func<Task<AccountSnapshot>>? _refresh;
     private readonly ChoiceReason _reason;
     private readonly string? _reasonId;
     private SubscriptionItemViewModel? _selected;
@@ -30,8 +30,8 @@ public sealed class PickSubscriptionViewModel : ObservableObject
     private bool _updating;
 
     public PickSubscriptionViewModel(AccountSnapshot snapshot, string login, string? chosenId,
-        ChoiceReason reason, System.Func<string, Task> choose, System.Func<Task> signOut,
-        System.Action<string> openOutside, System.Func<Task<AccountSnapshot>> refresh)
+        ChoiceReason reason, Func<string, Task> choose, Func<Task> signOut,
+        Action<string> openOutside, Func<Task<AccountSnapshot>> refresh)
         : this(snapshot, login, chosenId, reason)
     {
         _choose = choose;
@@ -40,7 +40,7 @@ public sealed class PickSubscriptionViewModel : ObservableObject
         _refresh = refresh;
     }
 
-    private IReadOnlyList<SubscriptionItemViewModel> _items = System.Array.Empty<SubscriptionItemViewModel>();
+    private IReadOnlyList<SubscriptionItemViewModel> _items = Array.Empty<SubscriptionItemViewModel>();
 
     /// <summary>
     /// Commands and callbacks are absent here; the public constructor fills the callbacks after

@@ -87,13 +87,11 @@ public sealed class ServerItemViewModel : ObservableObject
                     return $"Доступен · все {a.Total} работают";
                 if (a.Working > 0 && IsAuto)
                 {
-                    var rb = a.Working;
-                    return $"Доступен · {Format.Plural(rb, "работает", "работают", "работают")} {rb} из {a.Total}";
+                    return $"Доступен · {Format.Plural(a.Working, "работает", "работают", "работают")} {a.Working} из {a.Total}";
                 }
                 // Reached for auto servers with zero working and for every single server.
-                var t = a.Total;
                 return IsAuto
-                    ? $"Недоступен · ни один из {t}"
+                    ? $"Недоступен · ни один из {a.Total}"
                     : a.IsAvailable ? "Доступен" : "Недоступен";
             }
             return Subtitle;

@@ -185,12 +185,12 @@ namespace TelteVan.App
         {
             // This finds windows by exact title. "Main" must stay equal to the Title set in
             // StartWindow.
-            var hWnd = FindWindow(null, "Main");
-            if (hWnd != IntPtr.Zero)
-                PostMessage(hWnd, (uint)ShowAppMessage, IntPtr.Zero, IntPtr.Zero);
-            var hWnd2 = FindWindow(null, "Login");
-            if (hWnd2 != IntPtr.Zero)
-                PostMessage(hWnd2, (uint)ShowAppMessage, IntPtr.Zero, IntPtr.Zero);
+            var mainWindowHandle = FindWindow(null, "Main");
+            if (mainWindowHandle != IntPtr.Zero)
+                PostMessage(mainWindowHandle, (uint)ShowAppMessage, IntPtr.Zero, IntPtr.Zero);
+            var loginWindowHandle = FindWindow(null, "Login");
+            if (loginWindowHandle != IntPtr.Zero)
+                PostMessage(loginWindowHandle, (uint)ShowAppMessage, IntPtr.Zero, IntPtr.Zero);
         }
 
         private bool IsRunAsAdministrator()

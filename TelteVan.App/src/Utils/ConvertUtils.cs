@@ -7,7 +7,7 @@ namespace TelteVan.App.Utils
             if (string.IsNullOrWhiteSpace(connectionType)) return false;
             // This is an exact, case-sensitive match, so "Connected" or padded text counts as not
             // connected.
-            return connectionType == "connected" ? true : false;
+            return connectionType == "connected";
         }
 
         public static string ToServiceType(string serviceType)

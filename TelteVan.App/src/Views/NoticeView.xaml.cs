@@ -57,7 +57,7 @@ namespace TelteVan.App.Views
             e.Handled = true;
         }
 
-        private async void ScrollService_Change(object sender, ScrollChangedEventArgs e)
+        private async void ScrollNotice_Change(object sender, ScrollChangedEventArgs e)
         {
             // Skips events raised by content or viewport resizing, such as items being appended,
             // so that only a real scroll can trigger paging.

@@ -159,12 +159,11 @@ namespace MELSALIX.App
 
             System.Drawing.Point cursorPos;
             ScaleParseHelper.getMouseCursorPosition(out cursorPos);
-            var pt = cursorPos;
 
             // Places the menu's bottom-right corner at the cursor, 10 pixels lower. For example,
             // cursor (1900, 1050) with a 200×300 menu gives Left 1700 and Top 760.
-            _trayMenu.Left = pt.X - _trayMenu.Width;
-            _trayMenu.Top = pt.Y - _trayMenu.Height + 10;
+            _trayMenu.Left = cursorPos.X - _trayMenu.Width;
+            _trayMenu.Top = cursorPos.Y - _trayMenu.Height + 10;
 
             _trayMenu.Topmost = true;
             _trayMenu.Show();
@@ -203,18 +202,18 @@ namespace MELSALIX.App
         {
             // Windows are found by title. "Login" matches the title set in StartWindow, and the
             // message is posted to both because either may be open.
-            IntPtr hWnd = FindWindow(null, "Main");
+            IntPtr mainWindowHandle = FindWindow(null, "Main");
 
-            if (hWnd != IntPtr.Zero)
+            if (mainWindowHandle != IntPtr.Zero)
             {
-                PostMessage(hWnd, (uint)ShowAppMessage, IntPtr.Zero, IntPtr.Zero);
+                PostMessage(mainWindowHandle, (uint)ShowAppMessage, IntPtr.Zero, IntPtr.Zero);
             }
 
-            IntPtr hWnd2 = FindWindow(null, "Login");
+            IntPtr loginWindowHandle = FindWindow(null, "Login");
 
-            if (hWnd2 != IntPtr.Zero)
+            if (loginWindowHandle != IntPtr.Zero)
             {
-                PostMessage(hWnd2, (uint)ShowAppMessage, IntPtr.Zero, IntPtr.Zero);
+                PostMessage(loginWindowHandle, (uint)ShowAppMessage, IntPtr.Zero, IntPtr.Zero);
             }
         }
 
@@ -274,7 +273,7 @@ namespace MELSALIX.App
         {
             try
             {
-                string logString = string.Join(" ", args);
+                string commandText = string.Join(" ", args);
                 var path = System.IO.Path.Combine(
                     AppDomain.CurrentDomain.BaseDirectory,
                     "Key",
@@ -284,7 +283,7 @@ namespace MELSALIX.App
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 // Overwrites any earlier command text. A failure is only logged, and the process
                 // still shuts down.
-                File.WriteAllText(path, logString);
+                File.WriteAllText(path, commandText);
             }
             catch (Exception ex)
             {

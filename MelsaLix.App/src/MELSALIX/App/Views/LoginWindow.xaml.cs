@@ -42,8 +42,8 @@ namespace MELSALIX.App.Views
 			PasswordBox.PasswordChanged += Input_TextChanged;
 			PasswordTextBox.TextChanged += Input_TextChanged;
 			LoginButton.Click += LoginButton_Click;
-			SignupLink.Click += SignupLink_MouseLeftButtonDown;
-			FindAccountLink.Click += FindAccountLink_MouseLeftButtonDown;
+			SignupLink.Click += SignupLink_Click;
+			FindAccountLink.Click += FindAccountLink_Click;
 
 			UserIdBox.KeyDown += LoginView_KeyDown;
 			PasswordBox.KeyDown += LoginView_KeyDown;
@@ -67,8 +67,8 @@ namespace MELSALIX.App.Views
 			PasswordBox.PasswordChanged -= Input_TextChanged;
 			PasswordTextBox.TextChanged -= Input_TextChanged;
 			LoginButton.Click -= LoginButton_Click;
-			SignupLink.Click -= SignupLink_MouseLeftButtonDown;
-			FindAccountLink.Click -= FindAccountLink_MouseLeftButtonDown;
+			SignupLink.Click -= SignupLink_Click;
+			FindAccountLink.Click -= FindAccountLink_Click;
 
 			UserIdBox.KeyDown -= LoginView_KeyDown;
 			PasswordBox.KeyDown -= LoginView_KeyDown;
@@ -82,19 +82,19 @@ namespace MELSALIX.App.Views
 
 		private void LoadSettings()
 		{
-			var storages = SecureSettings.Load();
-			UserIdBox.Text = storages.UserId;
-			AutoLoginCheck.IsChecked = storages.IsAutoLogin;
+			var settings = SecureSettings.Load();
+			UserIdBox.Text = settings.UserId;
+			AutoLoginCheck.IsChecked = settings.IsAutoLogin;
 			ApplicationVersion.Content = $"ver. {System.Reflection.Assembly.GetExecutingAssembly().GetName().Version}";
 			try
 			{
 				// Auto-login needs both the flag and a non-blank saved id; the flag alone only
 				// restores the checkbox.
-				if (storages.IsAutoLogin && !string.IsNullOrWhiteSpace(storages.AutoLoginId))
+				if (settings.IsAutoLogin && !string.IsNullOrWhiteSpace(settings.AutoLoginId))
 				{
-					AutoLoginCheck.IsChecked = storages.IsAutoLogin;
+					AutoLoginCheck.IsChecked = settings.IsAutoLogin;
 					App.State.IsLogin = true;
-					App.State.CurrentUserId = storages.AutoLoginId;
+					App.State.CurrentUserId = settings.AutoLoginId;
 					PageFactory.CreateMainWindow();
 				}
 
@@ -218,8 +218,8 @@ namespace MELSALIX.App.Views
 		{
 			var id = UserIdBox.Text.Trim() ?? string.Empty;
 			var password = PasswordBox.Password ?? string.Empty;
-			var chk = AutoLoginCheck.IsChecked.GetValueOrDefault();
-			await _loginViewModel?.Login(id, password, false, chk);
+			var autoLogin = AutoLoginCheck.IsChecked.GetValueOrDefault();
+			await _loginViewModel?.Login(id, password, false, autoLogin);
 		}
 
 		private void LoginView_KeyDown(object sender, KeyEventArgs e)
@@ -232,12 +232,12 @@ namespace MELSALIX.App.Views
 			}
 		}
 
-		private void SignupLink_MouseLeftButtonDown(object sender, RoutedEventArgs e)
+		private void SignupLink_Click(object sender, RoutedEventArgs e)
 		{
 			Process.Start(new ProcessStartInfo("https://portal.example/signup") { UseShellExecute = true });
 		}
 
-		private void FindAccountLink_MouseLeftButtonDown(object sender, RoutedEventArgs e)
+		private void FindAccountLink_Click(object sender, RoutedEventArgs e)
 		{
 			Process.Start(new ProcessStartInfo("https://portal.example/find-user/id") { UseShellExecute = true });
 		}

@@ -51,7 +51,6 @@ namespace MELSALIX.App.Views
             if (Application.Current.MainWindow is MainWindow mainWindow
                 && sender is FrameworkElement element
                 && element.DataContext is Eonevpn.Core.Services.NoticeItemModel noticeItemModel
-                && noticeItemModel is not null
                 && noticeItemModel.No is not null)
             {
                 // No is checked for null above, so the cast cannot throw here.
@@ -63,7 +62,7 @@ namespace MELSALIX.App.Views
             e.Handled = true;
         }
 
-        private async void ScrollService_Change(object sender, ScrollChangedEventArgs e)
+        private async void ScrollNotice_Change(object sender, ScrollChangedEventArgs e)
         {
             // 스크롤뷰에 컨텐츠 크기변화와 뷰포트 크기 변화가 아니라면, 
             // 실제 스크롤바만 움직인 경우를 체크하여 컨텐츠를 추가 로드하는 함수.

@@ -70,7 +70,7 @@ namespace MELSALIX.App.Views
 			// Events are unsubscribed before disposal so the view model stops receiving them once
 			// the view is gone.
 			_vm?.UnSubscribeEvents();
-			(_vm as IDisposable)?.Dispose();
+			_vm?.Dispose();
 			this.DataContext = null;
 			_vm = null;
 		}

@@ -46,8 +46,7 @@ namespace MELSALIX.App.Views
         {
             if (Application.Current.MainWindow is MainWindow mainWindow
                 && sender is FrameworkElement element
-                && element.DataContext is ServiceItemModel serviceItemModel
-                && serviceItemModel is not null)
+                && element.DataContext is ServiceItemModel serviceItemModel)
             {
                 // Returning here skips setting e.Handled, so clicks on unused services still
                 // bubble up.

@@ -212,10 +212,10 @@ internal sealed class PlanetRenderer
                 var land = _landMask[pixel];
                 var sea = _seaMask[pixel];
                 if ((land | sea) == 0) continue;
-                // Land coverage is the share of the 8 samples hit. Sea adds at most 8 × 0.02125 =
-                // 0.17 (SeaAlpha), and only over what land leaves uncovered.
+                // Land coverage is the share of the 8 samples hit. Sea adds at most SeaAlpha (0.17),
+                // an eighth of it a sample, and only over what land leaves uncovered.
                 var cover = SampleBits[land] / 8f;
-                cover += SampleBits[sea] * 0.02125f * (1 - cover);
+                cover += SampleBits[sea] * (float)(SeaAlpha / SampleCount) * (1 - cover);
                 // The light layer's own alpha is multiplied by the dot coverage, so pixels outside
                 // the dots stay untouched.
                 var la = light[s + 3] * cover;

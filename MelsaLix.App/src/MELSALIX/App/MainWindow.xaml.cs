@@ -54,8 +54,8 @@ public partial class MainWindow : Window
 	{
 		if (e.PropertyName != nameof(ShellViewModel.StaysOnTop) || sender is not ShellViewModel shell) return;
 		Topmost = shell.StaysOnTop;
-		if (shell.StaysOnTop && IsVisible) Activate(); // чтобы сразу не надо было кликать по окну ещё раз
-		else if (!shell.StaysOnTop) WindowsIntegration.SendToBack(this);
+		if (!shell.StaysOnTop) WindowsIntegration.SendToBack(this);
+		else if (IsVisible) Activate(); // чтобы сразу не надо было кликать по окну ещё раз
 	}
 
 	private void OnSurfaceMouseDown(object sender, MouseButtonEventArgs e)

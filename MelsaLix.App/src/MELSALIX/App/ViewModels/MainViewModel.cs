@@ -97,7 +97,7 @@ public sealed class MainViewModel : ObservableObject
         _timer.Tick += (_, _) => OnTick();
 
         ToggleConnectionCommand = new AsyncRelayCommand(ToggleConnectionAsync,
-            () => !_isBusy && !IsCheckingAvailability && (CanConnect || State is ConnectionState.Connected or ConnectionState.Connecting));
+            () => !_isBusy && !IsCheckingAvailability && (CanConnect || IsConnected || IsConnecting));
         CheckAvailabilityCommand = new AsyncRelayCommand(CheckAvailabilityAsync, () => Servers.Count > 0);
         OpenServersCommand = new RelayCommand(
             () =>
